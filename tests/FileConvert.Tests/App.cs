@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+// Runs the built programs as a user would, and reaches the program's own code where no command shows it.
+static class App
+{
+    public static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
+    public static readonly string Program = Path.Combine(Repo, "out", "FileConvert");
+    public static readonly string Stubs = Path.Combine(Repo, "stubs");
+    public static readonly Type Code = Assembly.Load("FileConvert").GetType("FileConvert");
+
+    static string FindRepo(string dir) => File.Exists(Path.Combine(dir, "FileConvert.slnx")) ? dir : FindRepo(Path.GetDirectoryName(dir.TrimEnd('/')));
+
+    public static string Dir()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "fct-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    // Starts an exe under Mono from stubs/, as README does; home, when given, is the process's own HOME.
+    public static Process Start(string exe, string args, string home = null)
+    {
+        var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Stubs };
+        if (home != null) info.EnvironmentVariables["HOME"] = home;
+        return Process.Start(info);
+    }
+
+    public static (int Code, string Output) Run(string args, string home = null, string exe = null)
+    {
+        using (Process process = Start(exe ?? Path.Combine(Program, "FileConvert.exe"), args, home))
+        {
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output);
+        }
+    }
+
+    public static string Tool(string name, string args)
+    {
+        using (Process process = Process.Start(new ProcessStartInfo(name, args) { UseShellExecute = false, RedirectStandardOutput = true }))
+        {
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            if (process.ExitCode != 0) throw new Exception(name + " " + args + " failed");
+            return output;
+        }
+    }
+
+    // Makes a media file with FFmpeg's own sources, e.g. Make(dir, "a.png", "-f lavfi -i testsrc=size=300x150 -frames:v 1").
+    public static string Make(string dir, string name, string input)
+    {
+        string path = Path.Combine(dir, name);
+        Tool("ffmpeg", "-loglevel error -y " + input + " \"" + path + "\"");
+        return path;
+    }
+
+    public static string Image(string dir, string name = "a.png") => Make(dir, name, "-f lavfi -i testsrc=size=300x150 -frames:v 1");
+
+    public static string Codecs(string path) => Tool("ffprobe", "-v error -show_entries stream=codec_name -of csv=p=0 \"" + path + "\"").Trim();
+
+    public static object Call(string method, params object[] args)
+    {
+        try { return Code.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).Invoke(null, args); }
+        catch (TargetInvocationException e) { throw e.InnerException; }
+    }
+
+    public static T Field<T>(object target, string name) => (T)Code.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+
+    // Creates the main window as Main does, runs work once it is shown, then closes it.
+    public static void Window(string[] files, Func<Form, Task> work)
+    {
+        Exception error = null;
+        var thread = new Thread(() =>
+        {
+            var form = (Form)Activator.CreateInstance(Code, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { files }, null);
+            form.Shown += async delegate
+            {
+                try { await work(form); } catch (Exception e) { error = e; }
+                form.Close();
+            };
+            Application.Run(form);
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (error != null) throw error;
+    }
+}

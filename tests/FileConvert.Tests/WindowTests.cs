@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+
+// F1 the main window through its own code.
+public class WindowTests
+{
+    [Fact]
+    public void ConvertAllConvertsEachQueuedFileBesideItsOriginal()
+    {
+        string first = App.Dir(), second = App.Dir();
+        string[] files = { App.Image(first), App.Image(second, "b.jpg") };
+        App.Window(files, async form =>
+        {
+            Assert.Equal("WEBP", App.Field<ComboBox>(form, "format").Text);
+            await (Task)App.Code.GetMethod("ConvertQueue", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+            Assert.All(App.Field<ListView>(form, "queue").Items.Cast<ListViewItem>(), item => Assert.Equal("✓ เสร็จแล้ว", item.SubItems[2].Text));
+        });
+        Assert.Equal("webp", App.Codecs(Path.Combine(first, "a_converted.webp")));
+        Assert.Equal("webp", App.Codecs(Path.Combine(second, "b_converted.webp")));
+    }
+
+    [Theory]
+    [InlineData("a.png,b.jpeg", "webp,bmp,tiff,pdf")]
+    [InlineData("a.mp4,b.wav", "mp3,m4a")]
+    [InlineData("a.png,b.doc", "")]
+    public void CommonFormatsAreTheTargetsOfEveryFile(string files, string common)
+    {
+        Assert.Equal(common, string.Join(",", (string[])App.Call("CommonFormats", new List<string>(files.Split(',')))));
+    }
+}
