@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -66,6 +67,23 @@ static class App
     public static string Image(string dir, string name = "a.png") => Make(dir, name, "-f lavfi -i testsrc=size=300x150 -frames:v 1");
 
     public static string Codecs(string path) => Tool("ffprobe", "-v error -show_entries stream=codec_name -of csv=p=0 \"" + path + "\"").Trim();
+
+    [DllImport("libc")] static extern int dup(int fd);
+    [DllImport("libc")] static extern int dup2(int fd, int target);
+    [DllImport("libc")] static extern int open(string path, int flags, int mode);
+    [DllImport("libc")] static extern int close(int fd);
+
+    // What this process prints on standard output while action runs, such as the Explorer stand-in's lines.
+    public static string Stdout(Action action)
+    {
+        string file = Path.GetTempFileName();
+        int saved = dup(1), fd = open(file, 0x241, 420);
+        dup2(fd, 1);
+        close(fd);
+        try { action(); }
+        finally { dup2(saved, 1); close(saved); }
+        return File.ReadAllText(file);
+    }
 
     public static object Call(string method, params object[] args)
     {

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
-// F1 the main window through its own code.
+// F1 the main window through its own code, and F2 opening its results.
 public class WindowTests
 {
     [Fact]
@@ -18,7 +18,14 @@ public class WindowTests
         {
             Assert.Equal("WEBP", App.Field<ComboBox>(form, "format").Text);
             await (Task)App.Code.GetMethod("ConvertQueue", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
-            Assert.All(App.Field<ListView>(form, "queue").Items.Cast<ListViewItem>(), item => Assert.Equal("✓ เสร็จแล้ว", item.SubItems[2].Text));
+            ListView queue = App.Field<ListView>(form, "queue");
+            Assert.All(queue.Items.Cast<ListViewItem>(), item => Assert.Equal("✓ เสร็จแล้ว", item.SubItems[2].Text));
+            string shown = App.Stdout(() => App.Field<Button>(form, "open").PerformClick());
+            Assert.Contains("Explorer: " + first + " -> a_converted.webp\n", shown);
+            Assert.Contains("Explorer: " + second + " -> b_converted.webp\n", shown);
+            queue.Items[1].Selected = true;
+            shown = App.Stdout(() => typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(queue, new object[] { System.EventArgs.Empty }));
+            Assert.Equal("Explorer: " + second + " -> b_converted.webp\n", shown);
         });
         Assert.Equal("webp", App.Codecs(Path.Combine(first, "a_converted.webp")));
         Assert.Equal("webp", App.Codecs(Path.Combine(second, "b_converted.webp")));
