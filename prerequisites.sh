@@ -9,3 +9,13 @@ ln -sf /opt/powershell/pwsh /usr/local/bin/pwsh
 # A .exe starts under Mono, as on Windows, so that Install.ps1 can run FileConvert.exe.
 mountpoint -q /proc/sys/fs/binfmt_misc || mount -t binfmt_misc binfmt_misc /proc/sys/fs/binfmt_misc
 [ -e /proc/sys/fs/binfmt_misc/CLR ] || echo ':CLR:M::MZ::/usr/bin/mono:' > /proc/sys/fs/binfmt_misc/register
+# The update and report service's name points at this machine, where stubs/service.py answers with a
+# certificate made here for that name, which Mono trusts.
+grep -q ' download.calmedex.example$' /etc/hosts || echo '127.0.0.1 download.calmedex.example' >> /etc/hosts
+if [ ! -e /etc/fileconvert-service/cert.pem ]; then
+    mkdir -p /etc/fileconvert-service
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=download.calmedex.example \
+        -addext subjectAltName=DNS:download.calmedex.example \
+        -keyout /etc/fileconvert-service/key.pem -out /etc/fileconvert-service/cert.pem 2>/dev/null
+fi
+cert-sync --quiet --user /etc/fileconvert-service/cert.pem

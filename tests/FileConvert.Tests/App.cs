@@ -93,11 +93,27 @@ static class App
 
     public static T Field<T>(object target, string name) => (T)Code.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 
+    // Every window runs on one thread that lives as long as the tests: Mono posts each await continuation
+    // of a window to the first thread that made a control.
+    static Control ui;
+
+    static Control UI()
+    {
+        if (ui != null) return ui;
+        var ready = new ManualResetEvent(false);
+        var thread = new Thread(() => { ui = new Control(); ui.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.WaitOne();
+        return ui;
+    }
+
     // Creates the main window as Main does, runs work once it is shown, then closes it.
     public static void Window(string[] files, Func<Form, Task> work)
     {
         Exception error = null;
-        var thread = new Thread(() =>
+        var closed = new ManualResetEvent(false);
+        UI().BeginInvoke((Action)(() =>
         {
             var form = (Form)Activator.CreateInstance(Code, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { files }, null);
             form.Shown += async delegate
@@ -105,11 +121,10 @@ static class App
                 try { await work(form); } catch (Exception e) { error = e; }
                 form.Close();
             };
-            Application.Run(form);
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+            form.FormClosed += delegate { closed.Set(); };
+            form.Show();
+        }));
+        closed.WaitOne();
         if (error != null) throw error;
     }
 }
