@@ -96,34 +96,52 @@ static class App
     // of a window to the first thread that made a control.
     static Control ui;
 
+    // Xvfb resets when its last client leaves, as each program a test runs does, and a display opened
+    // during the reset fails; WinForms then fails for the whole process. So this process first opens a
+    // display of its own, past any reset, and keeps it open: while it is, Xvfb does not reset.
+    [DllImport("libX11")] static extern IntPtr XOpenDisplay(string name);
+
+    static readonly TimeSpan Bound = TimeSpan.FromMinutes(1);
+
     static Control UI()
     {
         if (ui != null) return ui;
+        for (int tries = 0; tries < 50 && XOpenDisplay(null) == IntPtr.Zero; tries++) Thread.Sleep(100);
+        Exception error = null;
         var ready = new ManualResetEvent(false);
-        var thread = new Thread(() => { ui = new Control(); ui.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
+        var thread = new Thread(() =>
+        {
+            try { ui = new Control(); ui.CreateControl(); } catch (Exception e) { error = e; ui = null; }
+            ready.Set();
+            if (error == null) Application.Run();
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        ready.WaitOne();
+        if (!ready.WaitOne(Bound)) throw new TimeoutException("The UI thread made no control within a minute");
+        if (error != null) throw new Exception("The UI thread made no control", error);
         return ui;
     }
 
-    // Creates the main window as Main does, runs work once it is shown, then closes it.
+    // Creates the main window as Main does, runs work once it is shown, then closes it; a window that
+    // does not show or close within a minute fails the test.
     public static void Window(string[] files, Func<Form, Task> work)
     {
         Exception error = null;
+        bool shown = false;
         var closed = new ManualResetEvent(false);
         UI().BeginInvoke((Action)(() =>
         {
             var form = (Form)Activator.CreateInstance(Code, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { files }, null);
             form.Shown += async delegate
             {
+                shown = true;
                 try { await work(form); } catch (Exception e) { error = e; }
                 form.Close();
             };
             form.FormClosed += delegate { closed.Set(); };
             form.Show();
         }));
-        closed.WaitOne();
+        if (!closed.WaitOne(Bound)) throw new TimeoutException(shown ? "The window did not close within a minute" : "The window did not show within a minute");
         if (error != null) throw error;
     }
 }
