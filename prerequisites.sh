@@ -2,7 +2,7 @@
 # Prepares this Debian machine (as root) to build, run and test File Convert and its setup.
 set -euo pipefail
 apt-get update -qq
-DEBIAN_FRONTEND=noninteractive apt-get install -y -qq gcc openssl mono-devel libgdiplus xvfb xauth ffmpeg poppler-utils fonts-thai-tlwg >/dev/null
+DEBIAN_FRONTEND=noninteractive apt-get install -y -qq gcc openssl mono-devel libgdiplus xvfb xauth ffmpeg poppler-utils fonts-thai-tlwg ca-certificates-mono >/dev/null
 # PowerShell 7, which the Windows PowerShell stand-in (stubs/WindowsPowerShell/v1.0/powershell.exe) runs.
 [ -x /opt/powershell/pwsh ] || dotnet tool install PowerShell --version 7.6.10 --tool-path /opt/powershell
 ln -sf /opt/powershell/pwsh /usr/local/bin/pwsh
@@ -10,7 +10,8 @@ ln -sf /opt/powershell/pwsh /usr/local/bin/pwsh
 mountpoint -q /proc/sys/fs/binfmt_misc || mount -t binfmt_misc binfmt_misc /proc/sys/fs/binfmt_misc
 [ -e /proc/sys/fs/binfmt_misc/CLR ] || echo ':CLR:M::MZ::/usr/bin/mono:' > /proc/sys/fs/binfmt_misc/register
 # The update and report service's name points at this machine, where stubs/service.py answers with a
-# certificate made here for that name, which Mono trusts.
+# certificate made here for that name, which every user's Mono trusts: update-ca-certificates adds it to
+# the system's certificates and, through ca-certificates-mono, to Mono's machine store.
 grep -q ' download.calmedex.example$' /etc/hosts || echo '127.0.0.1 download.calmedex.example' >> /etc/hosts
 if [ ! -e /etc/fileconvert-service/cert.pem ]; then
     mkdir -p /etc/fileconvert-service
@@ -18,4 +19,5 @@ if [ ! -e /etc/fileconvert-service/cert.pem ]; then
         -addext subjectAltName=DNS:download.calmedex.example \
         -keyout /etc/fileconvert-service/key.pem -out /etc/fileconvert-service/cert.pem 2>/dev/null
 fi
-cert-sync --quiet --user /etc/fileconvert-service/cert.pem
+cp /etc/fileconvert-service/cert.pem /usr/local/share/ca-certificates/fileconvert-service.crt
+update-ca-certificates >/dev/null

@@ -38,9 +38,10 @@ static class App
     {
         using (Process process = Start(exe ?? Path.Combine(Program, "FileConvert.exe"), args, home))
         {
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return (process.ExitCode, output);
+            Task<string> output = process.StandardOutput.ReadToEndAsync();
+            if (process.WaitForExit((int)Bound.TotalMilliseconds)) return (process.ExitCode, output.Result);
+            process.Kill();
+            throw new TimeoutException(args + ": the program did not end within a minute, such as on a message box of its error");
         }
     }
 

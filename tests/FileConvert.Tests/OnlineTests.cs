@@ -33,7 +33,7 @@ public class OnlineTests
     public void CheckOnlineWritesNullWhenNoUpdate()
     {
         string output = Path.Combine(App.Dir(), "out.json");
-        using (new Service()) Assert.Equal(0, App.Run($"--check-online \"{output}\"").Code);
+        using (new Service()) Assert.Equal(0, App.Run($"--check-online \"{output}\"", App.Dir()).Code);
         Assert.Equal("null", File.ReadAllText(output));
     }
 
