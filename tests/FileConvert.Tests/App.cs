@@ -16,6 +16,8 @@ static class App
     public static readonly string Program = Path.Combine(Repo, "out", "FileConvert");
     public static readonly string Stubs = Path.Combine(Repo, "stubs");
     public static readonly Type Code = Assembly.Load("FileConvert").GetType("FileConvert");
+    // How long a program run or a window may take before its test fails.
+    static readonly TimeSpan Bound = TimeSpan.FromMinutes(1);
 
     static string FindRepo(string dir) => File.Exists(Path.Combine(dir, "FileConvert.slnx")) ? dir : FindRepo(Path.GetDirectoryName(dir.TrimEnd('/')));
 
@@ -101,8 +103,6 @@ static class App
     // during the reset fails; WinForms then fails for the whole process. So this process first opens a
     // display of its own, past any reset, and keeps it open: while it is, Xvfb does not reset.
     [DllImport("libX11")] static extern IntPtr XOpenDisplay(string name);
-
-    static readonly TimeSpan Bound = TimeSpan.FromMinutes(1);
 
     static Control UI()
     {
