@@ -112,7 +112,7 @@ static class App
         var ready = new ManualResetEvent(false);
         var thread = new Thread(() =>
         {
-            try { ui = new Control(); ui.CreateControl(); } catch (Exception e) { error = e; ui = null; }
+            try { var control = new Control(); control.CreateControl(); ui = control; } catch (Exception e) { error = e; }
             ready.Set();
             if (error == null) Application.Run();
         }) { IsBackground = true };
