@@ -416,7 +416,7 @@ class FileConvert : Form {
         queue.DragEnter += delegate(object sender, DragEventArgs e) { e.Effect = busy ? DragDropEffects.None : e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None; };
         queue.DragDrop += delegate(object sender, DragEventArgs e) { if (!busy) AddFiles((string[])e.Data.GetData(DataFormats.FileDrop)); };
         // Tag holds an output path only after that item converted successfully.
-        queue.DoubleClick += delegate { if (queue.SelectedItems.Count > 0 && queue.SelectedItems[0].Tag is string) Reveal((string)queue.SelectedItems[0].Tag); };
+        queue.DoubleClick += delegate { try { if (queue.SelectedItems.Count > 0 && queue.SelectedItems[0].Tag is string) Reveal((string)queue.SelectedItems[0].Tag); } catch (Exception e) { MessageBox.Show(e.Message, "File Convert"); } };
         queue.KeyDown+=delegate(object sender,KeyEventArgs e){if(e.KeyCode==Keys.Delete&&!busy)RemoveSelected();};
         root.Controls.Add(queue, 0, 2);
         Panel settings=new Panel{Dock=DockStyle.Fill,BackColor=Color.White,Margin=new Padding(0,14,0,10),Padding=new Padding(16)};

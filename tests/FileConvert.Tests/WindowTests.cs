@@ -24,8 +24,16 @@ public class WindowTests
             Assert.Contains("Explorer: " + first + " -> a_converted.webp\n", shown);
             Assert.Contains("Explorer: " + second + " -> b_converted.webp\n", shown);
             queue.Items[1].Selected = true;
-            shown = App.Stdout(() => typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(queue, new object[] { System.EventArgs.Empty }));
+            System.Action doubleClick = () => typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(queue, new object[] { System.EventArgs.Empty });
+            shown = App.Stdout(doubleClick);
             Assert.Equal("Explorer: " + second + " -> b_converted.webp\n", shown);
+            // A result moved away since: the window says so in a message box, which this closes.
+            string result = Path.Combine(second, "b_converted.webp"), moved = Path.Combine(second, "moved.webp"), box = null;
+            File.Move(result, moved);
+            form.BeginInvoke((System.Action)(() => { Form message = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form); box = message?.Text; message?.Close(); }));
+            doubleClick();
+            Assert.Equal("File Convert", box);
+            File.Move(moved, result);
         });
         Assert.Equal("webp", App.Codecs(Path.Combine(first, "a_converted.webp")));
         Assert.Equal("webp", App.Codecs(Path.Combine(second, "b_converted.webp")));
